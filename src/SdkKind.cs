@@ -1,0 +1,13 @@
+using System.IO.Compression;
+
+namespace SelreRio
+{
+    /// <summary>
+    /// Kinds of kit the updater can download and install.
+    /// </summary>
+    internal enum SdkKind
+    {
+        Avatars,
+        Worlds
+    }
+}
