@@ -764,14 +764,14 @@ namespace SelreRio
             project = plan.Project;
 
             // A project has one kind of SDK: say so instead of adding the other beside it.
-            string other = kind == SdkKind.Avatar ? "com.vrchat.worlds" : "com.vrchat.avatars";
+            string other = kind == SdkKind.Avatars ? "com.vrchat.worlds" : "com.vrchat.avatars";
             // The check comes before the temp folder is made, so a refusal leaves nothing to clean
             // up.
             if (PackageVersion(project, other) != null)
                 throw new InvalidOperationException("This project has the VRChat " +
-                    (kind == SdkKind.Avatar ? "world" : "avatar") + " SDK. A VRChat project has one or " +
+                    (kind == SdkKind.Avatars ? "world" : "avatar") + " SDK. A VRChat project has one or " +
                     "the other, so the " + plan.KindName + " SDK can't be added here. Make a new " +
-                    "project for " + (kind == SdkKind.Avatar ? "avatars." : "worlds."));
+                    "project for " + (kind == SdkKind.Avatars ? "avatars." : "worlds."));
 
             plan.Temp = Path.Combine(Path.GetTempPath(), "dorsarix-sdk-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(plan.Temp);
@@ -795,7 +795,7 @@ namespace SelreRio
                     archives[Path.GetFileNameWithoutExtension(path)] = asset;
                 }
 
-                string[] wanted = { "com.vrchat.base", kind == SdkKind.Avatar ? "com.vrchat.avatars" : "com.vrchat.worlds" };
+                string[] wanted = { "com.vrchat.base", kind == SdkKind.Avatars ? "com.vrchat.avatars" : "com.vrchat.worlds" };
                 foreach (string name in wanted)
                 {
                     string zip;
@@ -1041,7 +1041,7 @@ namespace SelreRio
             if (File.Exists(file) && File.ReadAllLines(file).SequenceEqual(lines)) return;
             BackUp(project, "ProjectSettings/DORSARIXProject.txt", backupFiles, log);
             File.WriteAllLines(file, lines);
-            Say("update", "ProjectSettings/DORSARIXProject.txt (a " + (kind == SdkKind.Avatar ? "avatar" : "world") + " project)");
+            Say("update", "ProjectSettings/DORSARIXProject.txt (a " + (kind == SdkKind.Avatars ? "avatar" : "world") + " project)");
         }
     }
 }

@@ -45,4 +45,16 @@ namespace SelreRio {
         /// </summary>
         public bool NothingToDo => Writes.Count == 0 && Removals.Count == 0 && PackageJson == null;
     }
-}
+
+    sealed class SdkPackage {
+        public string Name, Zip, Version, Installed, Reason;  // Installed: the version the project has
+        public bool   Needed;
+        public readonly HashSet<string> Skip = new HashSet<string>();   // zip entries left out: paths too long
+    }
+
+    sealed class SdkPlan {
+        public string  Project, Temp;
+        public SdkKind Kind;
+        public readonly List<SdkPackage> Packages = new List<SdkPackage>();
+        public string  KindName => Kind == SdkKind.Avatars ? "avatar" : "world";
+    }
