@@ -71,8 +71,10 @@ namespace SelreRio
         internal static string Long(string path)
         {
             // The \\?\ prefix lifts the 260-character limit but turns off path normalising, so the
-            // path is made full first; a prefixed path is returned unchanged.
-            return path.StartsWith(@"\\?\", StringComparison.Ordinal) ? path : @"\\?\" + Path.GetFullPath(path);
+            // path is made full first; a prefixed path is returned unchanged. Mono has no such limit
+            // and no prefix, so it gets the plain full path.
+            return path.StartsWith(@"\\?\", StringComparison.Ordinal) ? path :
+                (Path.DirectorySeparatorChar == '\\' ? @"\\?\" : "") + Path.GetFullPath(path);
         }
 
         static string Short(string path)
@@ -89,7 +91,7 @@ namespace SelreRio
             full = Short(full);
             // root must be the same unprefixed, trailing-slash-free form as full, or Substring
             // cuts at the wrong place; the project path is trimmed for that reason.
-            return full.Substring(root.Length).TrimStart('\\').Replace('\\', '/');
+            return full.Substring(root.Length).TrimStart('\\', Path.DirectorySeparatorChar).Replace('\\', '/');
         }
 
         static string Full(string project, string rel)
@@ -100,8 +102,8 @@ namespace SelreRio
         // Whether a path resolves to somewhere below the given folder.
         static bool Inside(string root, string path)
         {
-            // The trailing backslash keeps "C:\A\Assets2" from counting as inside "C:\A\Assets".
-            string folder = Path.GetFullPath(Short(root)).TrimEnd('\\') + "\\";
+            // The trailing separator keeps "C:\A\Assets2" from counting as inside "C:\A\Assets".
+            string folder = Path.GetFullPath(Short(root)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return Path.GetFullPath(Short(path)).StartsWith(folder, StringComparison.OrdinalIgnoreCase);
         }
 
