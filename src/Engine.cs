@@ -230,9 +230,12 @@ namespace SelreRio
                 int lastPercent = -1;
                 while (true)
                 {
-                    // A short header read means the stream ended, so the loop stops without error;
-                    // a body that ends early throws below instead.
-                    if (ReadFull(gz, block, 512) < 512) break;
+                    // A tar is whole 512-byte blocks: no bytes at all means the stream ended, so the
+                    // loop stops without error; a header cut short, like a body that ends early
+                    // below, means the download is incomplete and throws.
+                    int header = ReadFull(gz, block, 512);
+                    if (header == 0) break;
+                    if (header < 512) throw new IOException("The .unitypackage ends early. Is it fully downloaded?");
                     bool empty = true;
                     // Only the first 20 bytes are tested: an all-zero start marks the
                     // end-of-archive block, so the loop stops there instead of reading trailing
