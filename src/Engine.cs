@@ -1009,8 +1009,9 @@ namespace SelreRio
             {
                 string name = Regex.Escape(p.Name);
                 // A self-pointing entry such as "com.vrchat.base": "file:com.vrchat.base" is
-                // dropped along with its comma, before the version entry is added.
-                text = Regex.Replace(text, "\\s*\"" + name + "\"\\s*:\\s*\"(?:file:)?" + name + "\"\\s*,?(?=\\s*[\"}])",
+                // dropped along with its comma - the one after it, or, when it is the last in the
+                // block, the one before it - before the version entry is added.
+                text = Regex.Replace(text, "(,)?\\s*\"" + name + "\"\\s*:\\s*\"(?:file:)?" + name + "\"\\s*(?(1)(?=\\s*\\})|,?(?=\\s*[\"}]))",
                     string.Empty, RegexOptions.IgnoreCase);
                 // An existing entry for the package keeps its value; only an absent one is added.
                 if (text.Contains("\"" + p.Name + "\":") || text.Contains("\"" + p.Name + "\" :")) continue;
