@@ -26,14 +26,14 @@ namespace SelreRio {
         Updater() {
             Text = "DORSARIX-SDK Updater";
             ClientSize = new System.Drawing.Size(640, 480);
-            Place(new Label { Text = "Unity project folder:" }, 10, 12, 140, 20);
-            Place(projectBox, 150, 10, 380, 22);
+            Place(new Label { Text = "Unity project folder:" }, 10, 12, 150, 20);
+            Place(projectBox, 160, 10, 370, 22);
             Place(new Button { Text = "Browse..." }, 540, 9, 90, 24).Click += (s, e) => {
                 using (var pick = new FolderBrowserDialog())
                     if (pick.ShowDialog(this) == DialogResult.OK) projectBox.Text = pick.SelectedPath;
             };
-            Place(new Label { Text = "DORSARIX-SDK download:" }, 10, 42, 140, 20);
-            Place(packageBox, 150, 40, 380, 22);
+            Place(new Label { Text = "DORSARIX-SDK download:" }, 10, 42, 150, 20);
+            Place(packageBox, 160, 40, 370, 22);
             Place(new Button { Text = "Browse..." }, 540, 39, 90, 24).Click += (s, e) => {
                 using (var pick = new OpenFileDialog { Filter = "Unity package (*.unitypackage)|*.unitypackage" })
                     if (pick.ShowDialog(this) == DialogResult.OK) packageBox.Text = pick.FileName;
@@ -52,6 +52,9 @@ namespace SelreRio {
         }
 
         string Project => projectBox.Text.Trim();
+
+        string Package => File.Exists(packageBox.Text.Trim()) ? packageBox.Text.Trim() :
+            throw new FileNotFoundException("Pick the DORSARIX-SDK .unitypackage download.");
 
         T Place<T>(T control, int x, int y, int width, int height) where T : Control {
             control.SetBounds(x, y, width, height);
@@ -103,7 +106,7 @@ namespace SelreRio {
         }
 
         void UpdateSdk() {
-            Plan plan = Engine.Analyze(Project, packageBox.Text.Trim(), Status);
+            Plan plan = Engine.Analyze(Project, Package, Status);
             if (plan.NothingToDo) {
                 Engine.Cleanup(plan);
                 Tell("This project already has DORSARIX-SDK " + (plan.NewVersion ?? "(no version number)") + ", as in the download.");
@@ -125,7 +128,7 @@ namespace SelreRio {
         }
 
         void AddSdk(SdkKind kind) {
-            SdkPlan plan = Engine.AnalyzeSdk(Project, packageBox.Text.Trim(), kind, Status);
+            SdkPlan plan = Engine.AnalyzeSdk(Project, Package, kind, Status);
             string lines = string.Join(Environment.NewLine, plan.Packages.Select(p => p.Name + " " + p.Version + ": " + p.Reason));
             if (!plan.Packages.Any(p => p.Needed)) {
                 Engine.CleanupSdk(plan);
