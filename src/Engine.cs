@@ -935,26 +935,33 @@ namespace SelreRio
                     // after the "added" files are deleted.
                     log.Add("addeddir\t" + rel);
 
-                    using (ZipArchive a = ZipFile.OpenRead(p.Zip))
-                        foreach (ZipArchiveEntry entry in a.Entries)
-                        {
-                            progress("Adding " + p.Name + "...", ++done * 100 / Math.Max(1, total+1));
-                            if (entry.FullName.EndsWith("/", StringComparison.Ordinal)) continue;
-                            if (p.Skip.Contains(entry.FullName)) continue;
-                            string fileRel = rel + "/" + entry.FullName.TrimStart('/');
-                            string target = Full(project, fileRel);
-                            // An entry whose name would climb out of the package folder is not
-                            // extracted.
-                            if (!Inside(folder, target)) continue;
-                            Directory.CreateDirectory(Long(Path.GetDirectoryName(target)));
-                            entry.ExtractToFile(Long(target), true);
-                            // Files that replace an old copy are not logged "added", so undo
-                            // copies the old file back instead of deleting it.
-                            if (!before.Contains(fileRel)) log.Add("added\t" + fileRel);
-                            if (!fileRel.EndsWith(".meta", StringComparison.OrdinalIgnoreCase))
-                                Say(before.Contains(fileRel) ? "replace" : "add", fileRel);
-                        }
-                    foreach (string d in Dirs(folder)) log.Add("addeddir\t" + Rel(project, d));
+                    try
+                    {
+                        using (ZipArchive a = ZipFile.OpenRead(p.Zip))
+                            foreach (ZipArchiveEntry entry in a.Entries)
+                            {
+                                progress("Adding " + p.Name + "...", ++done * 100 / Math.Max(1, total+1));
+                                if (entry.FullName.EndsWith("/", StringComparison.Ordinal)) continue;
+                                if (p.Skip.Contains(entry.FullName)) continue;
+                                string fileRel = rel + "/" + entry.FullName.TrimStart('/');
+                                string target = Full(project, fileRel);
+                                // An entry whose name would climb out of the package folder is not
+                                // extracted.
+                                if (!Inside(folder, target)) continue;
+                                Directory.CreateDirectory(Long(Path.GetDirectoryName(target)));
+                                entry.ExtractToFile(Long(target), true);
+                                // Files that replace an old copy are not logged "added", so undo
+                                // copies the old file back instead of deleting it.
+                                if (!before.Contains(fileRel)) log.Add("added\t" + fileRel);
+                                if (!fileRel.EndsWith(".meta", StringComparison.OrdinalIgnoreCase))
+                                    Say(before.Contains(fileRel) ? "replace" : "add", fileRel);
+                            }
+                    }
+                    finally
+                    {
+                        // Logged even when an entry fails, so Restore removes the folders made so far.
+                        foreach (string d in Dirs(folder)) log.Add("addeddir\t" + Rel(project, d));
+                    }
                 }
 
                 AddToManifest(project, needed, backupFiles, log);
