@@ -749,14 +749,14 @@ namespace SelreRio
         // What, if anything, the VRChat SDK in this project needs.
         internal static string SdkState(string project)
         {
-            string noBase = PackageVersion(project, "com.vrchat.base");
+            string baseVersion = PackageVersion(project, "com.vrchat.base");
             string worlds = PackageVersion(project, "com.vrchat.worlds");
             string avatars = PackageVersion(project, "com.vrchat.avatars");
-            if (noBase == null && avatars == null && worlds == null)
+            if (baseVersion == null && avatars == null && worlds == null)
                 return "This project has no VRChat SDK. Add the avatar or world SDK.";
             if (avatars == null && worlds == null)
                 return "Only the VRChat base SDK is here - the avatar or world part is missing. Add the one you need.";
-            if (noBase == null)
+            if (baseVersion == null)
                 return "The VRChat base SDK is missing, so the " + (avatars != null ? "avatar" : "world") +
                        " SDK can't work. Repair it.";
             return "VRChat SDK " + (avatars != null ? "for avatars " + avatars : "for worlds " + worlds) +
