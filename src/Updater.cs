@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
-using System.IO.Compression;
-
 
 namespace SelreRio {
     // The window: pick a project and a download, then update, undo, or add the VRChat SDK.
